@@ -39,6 +39,7 @@ namespace DailySeeds
         internal static ConfigEntry<bool> VerboseLog;
         internal static ConfigEntry<bool> ConsoleOutput;
         internal static ConfigEntry<string> MenuButtonPlacement;
+        internal static ConfigEntry<string> InfoButtonPlacement;
 
         internal static ConfigEntry<bool> ServerEnabled;
         internal static ConfigEntry<string> ServerUrl;
@@ -72,6 +73,8 @@ namespace DailySeeds
             ShowHud = Config.Bind("UI", "ShowHud", true, "Show the seeded-run label during gameplay.");
             MenuButtonPlacement = Config.Bind("UI", "MenuButtonRect", "",
                 "Seeded-runs button on the main menu panorama: 'layer;x;y;width;height' in parallax-layer units. Empty = default position.");
+            InfoButtonPlacement = Config.Bind("UI", "InfoButtonRect", "",
+                "Info button on the main menu panorama, same format as MenuButtonRect. Empty = default position.");
 
             // PatchAll applies every [HarmonyPatch] class in this assembly, including the
             // console-registration postfix in DebugCommands.

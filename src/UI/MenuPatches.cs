@@ -1,5 +1,6 @@
 using System;
 using DailySeeds.Core;
+using DailySeeds.Run;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;

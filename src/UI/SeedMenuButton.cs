@@ -20,6 +20,7 @@ namespace DailySeeds.UI
         // Default pose of the main button. Format: layer;x;y;width;height in the parallax
         // layer's own units.
         private const string DefaultPlacement = "7;-304.9;319.1;241.5;240.9";
+        private const string DefaultInfoPlacement = "7;-134.9;249.1;90;90";
 
         // Per-instance construction facts.
         private string _artName;
@@ -65,6 +66,9 @@ namespace DailySeeds.UI
             Instance = Make(menu, "DailySeedsMenuButton", "menu_button", "DAILY\nSEEDS",
                 DefaultPlacement, Plugin.MenuButtonPlacement,
                 SeedMenuScreen.Open, MainLabel);
+            Info = Make(menu, "DailySeedsInfoButton", "info_button", "?",
+                DefaultInfoPlacement, Plugin.InfoButtonPlacement,
+                SeedMenuScreen.OpenGuide, () => "How it works");
         }
 
         private static SeedMenuButton Make(

@@ -163,7 +163,7 @@ internal sealed class SeedMenuScreen : MonoBehaviour
 		footer.offsetMin = new Vector2(0f, 40f);
 		footer.offsetMax = new Vector2(0f, 120f);
 		UiKit.Place(UiKit.TextButton(footer, "Web", "Open web leaderboard", 26f,
-			() => Application.OpenURL("https://leaderboard-server.example/leaderboard"), out _).transform as RectTransform,
+			() => Application.OpenURL(GuideText.LeaderboardUrl), out _).transform as RectTransform,
 			new Vector2(0f, 0.5f), Vector2.zero, new Vector2(420f, 80f));
 		UiKit.Place(UiKit.TextButton(footer, "Close", Loc("back", "Back"), 32f, CloseGuide, out _).transform as RectTransform,
 			new Vector2(1f, 0.5f), Vector2.zero, new Vector2(260f, 80f));

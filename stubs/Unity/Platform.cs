@@ -1,0 +1,206 @@
+// Stands in for the Unity engine: application, log, time, input, screen and player preferences.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Json;
+
+namespace UnityEngine
+{
+    public static class Application
+    {
+        internal static readonly List<string> openedUrls = new List<string>();
+
+        public static string version => "1.0.0";
+        public static string dataPath { get; internal set; } = "";
+        public static string persistentDataPath { get; internal set; } = "";
+        public static bool isPlaying { get; internal set; }
+
+        /// <summary>No browser here: the address is recorded and printed.</summary>
+        public static void OpenURL(string url)
+        {
+            openedUrls.Add(url);
+            Console.WriteLine("[browser] " + url);
+        }
+
+        public static void Quit() => EngineHost.Quit();
+    }
+
+    /// <summary>The engine log, printed to standard output.</summary>
+    public static class Debug
+    {
+        public static void Log(object message) => Console.WriteLine(message);
+        public static void LogWarning(object message) => Console.WriteLine("[Warning] " + message);
+        public static void LogError(object message) => Console.WriteLine("[Error] " + message);
+        public static void LogException(Exception exception) => Console.WriteLine("[Exception] " + exception);
+    }
+
+    public static class Time
+    {
+        internal const float FrameSeconds = 1f / 60f;
+        internal static readonly Stopwatch clock = new Stopwatch();
+
+        public static float timeScale { get; set; } = 1f;
+        public static float time { get; internal set; }
+        public static float unscaledTime { get; internal set; }
+        public static float deltaTime => FrameSeconds * timeScale;
+        public static float unscaledDeltaTime => FrameSeconds;
+        public static int frameCount { get; internal set; }
+
+        /// <summary>Wall-clock seconds since the engine booted.</summary>
+        public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
+    }
+
+    public static class Screen
+    {
+        public static int width { get; internal set; } = 1920;
+        public static int height { get; internal set; } = 1080;
+    }
+
+    public enum KeyCode
+    {
+        None = 0,
+        Backspace = 8,
+        Tab = 9,
+        Return = 13,
+        Escape = 27,
+        Space = 32,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        LeftBracket = 91,
+        RightBracket = 93,
+        BackQuote = 96,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Delete = 127,
+        KeypadEnter = 256,
+        UpArrow, DownArrow, RightArrow, LeftArrow,
+        F1,
+        RightShift, LeftShift, RightControl, LeftControl,
+    }
+
+    /// <summary>Input state is set by the host (EngineHost); a press or release counts in the next frame only.</summary>
+    public static class Input
+    {
+        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> pendingDown = new HashSet<KeyCode>(), pendingUp = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        internal static readonly bool[] buttons = new bool[3];
+        internal static readonly bool[] pendingButtonDown = new bool[3], pendingButtonUp = new bool[3];
+        internal static readonly bool[] buttonDown = new bool[3], buttonUp = new bool[3];
+        internal static float pendingWheel;
+
+        public static Vector3 mousePosition { get; internal set; }
+        public static Vector2 mouseScrollDelta { get; internal set; }
+
+        public static bool GetKey(KeyCode key) => held.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => down.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
+        public static bool GetMouseButton(int button) => button >= 0 && button < 3 && buttons[button];
+        public static bool GetMouseButtonDown(int button) => button >= 0 && button < 3 && buttonDown[button];
+        public static bool GetMouseButtonUp(int button) => button >= 0 && button < 3 && buttonUp[button];
+        public static bool anyKey => held.Count > 0 || Array.IndexOf(buttons, true) >= 0;
+        public static bool anyKeyDown => down.Count > 0 || Array.IndexOf(buttonDown, true) >= 0;
+
+        internal static void Reset()
+        {
+            held.Clear();
+            pendingDown.Clear();
+            pendingUp.Clear();
+            Array.Clear(buttons, 0, 3);
+            Array.Clear(pendingButtonDown, 0, 3);
+            Array.Clear(pendingButtonUp, 0, 3);
+            pendingWheel = 0f;
+            mousePosition = Vector3.zero;
+            EndFrame();
+        }
+
+        /// <summary>The presses and releases since the last frame become this frame's.</summary>
+        internal static void BeginFrame()
+        {
+            down.UnionWith(pendingDown);
+            up.UnionWith(pendingUp);
+            pendingDown.Clear();
+            pendingUp.Clear();
+            for (int i = 0; i < 3; i++)
+            {
+                buttonDown[i] = pendingButtonDown[i];
+                buttonUp[i] = pendingButtonUp[i];
+                pendingButtonDown[i] = pendingButtonUp[i] = false;
+            }
+            mouseScrollDelta = new Vector2(0f, pendingWheel);
+            pendingWheel = 0f;
+        }
+
+        internal static void EndFrame()
+        {
+            down.Clear();
+            up.Clear();
+            Array.Clear(buttonDown, 0, 3);
+            Array.Clear(buttonUp, 0, 3);
+            mouseScrollDelta = Vector2.zero;
+        }
+    }
+
+    /// <summary>Small saved settings, kept in persistent/prefs.json.</summary>
+    public static class PlayerPrefs
+    {
+        [DataContract]
+        sealed class Stored
+        {
+            [DataMember] public Dictionary<string, int> ints = new Dictionary<string, int>();
+            [DataMember] public Dictionary<string, float> floats = new Dictionary<string, float>();
+            [DataMember] public Dictionary<string, string> strings = new Dictionary<string, string>();
+        }
+
+        static readonly Dictionary<string, object> Values = new Dictionary<string, object>();
+
+        static string FilePath => Path.Combine(Application.persistentDataPath, "prefs.json");
+
+        static DataContractJsonSerializer Serializer => new DataContractJsonSerializer(typeof(Stored),
+            new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
+
+        internal static void Load()
+        {
+            Values.Clear();
+            if (!File.Exists(FilePath))
+                return;
+            using (FileStream file = File.OpenRead(FilePath))
+            {
+                var stored = (Stored)Serializer.ReadObject(file);
+                foreach (var pair in stored.ints ?? new Dictionary<string, int>())
+                    Values[pair.Key] = pair.Value;
+                foreach (var pair in stored.floats ?? new Dictionary<string, float>())
+                    Values[pair.Key] = pair.Value;
+                foreach (var pair in stored.strings ?? new Dictionary<string, string>())
+                    Values[pair.Key] = pair.Value;
+            }
+        }
+
+        public static void Save()
+        {
+            var stored = new Stored();
+            foreach (var pair in Values)
+            {
+                if (pair.Value is int i)
+                    stored.ints[pair.Key] = i;
+                else if (pair.Value is float f)
+                    stored.floats[pair.Key] = f;
+                else
+                    stored.strings[pair.Key] = (string)pair.Value;
+            }
+            Directory.CreateDirectory(Application.persistentDataPath);
+            using (FileStream file = File.Create(FilePath))
+                Serializer.WriteObject(file, stored);
+        }
+
+        public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
+        public static float GetFloat(string key, float defaultValue = 0f) => Values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
+        public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
+        public static void SetInt(string key, int value) => Values[key] = value;
+        public static void SetFloat(string key, float value) => Values[key] = value;
+        public static void SetString(string key, string value) => Values[key] = value ?? "";
+        public static bool HasKey(string key) => Values.ContainsKey(key);
+        public static void DeleteKey(string key) => Values.Remove(key);
+        public static void DeleteAll() => Values.Clear();
+    }
+}
