@@ -11,14 +11,14 @@ static class Program
 {
     const string Help = ":frames N | :seconds N | :wait | :mouse X Y | :click [X Y] | :wheel N | :key NAME | :hold NAME | " +
         ":release NAME | :press BUTTON | :screen | :start | :continue | :tutorial | :descend | :die | :revive | :ending N | " +
-        ":autosave | :saveexit | :leave | :host | :lobby | :launch | :client | :cheats on|off | :quit | :help; " +
+        ":autosave | :saveexit | :leave | :host | :lobby | :launch | :client | :solo | :cheats on|off | :quit | :help; " +
         "any other line is typed into the game's console";
 
     static int Main(string[] args)
     {
         if (args.Length == 0)
         {
-            Console.WriteLine("usage: DailySeeds.Example GAME_DIR [--coop] [--worldsettings] [--server URL]");
+            Console.WriteLine("usage: DailySeeds.Example GAME_DIR [--coop] [--worldsettings] [--prepared] [--no-qol] [--server URL]");
             return 2;
         }
         string gameDir = Path.GetFullPath(args[0]);
@@ -34,8 +34,10 @@ static class Program
             Directory.CreateDirectory(dir);
         string bin = AppContext.BaseDirectory;
         File.Copy(Path.Combine(bin, "Assembly-CSharp.dll"), Path.Combine(managed, "Assembly-CSharp.dll"), true);
-        var wanted = new List<string> { "DailySeeds.dll", "QoL_Unknown.dll" };
+        var wanted = new List<string> { "DailySeeds.dll" };
+        if (!args.Contains("--no-qol")) wanted.Add("QoL_Unknown.dll");
         if (args.Contains("--worldsettings")) wanted.Add("CUCoreLib.dll");
+        if (args.Contains("--prepared")) wanted.Add("CasPrepared.dll");
         foreach (string file in Directory.GetFiles(plugins, "*.dll"))
             File.Delete(file);
         foreach (string name in wanted)
@@ -128,6 +130,7 @@ static class Program
             case "lobby": Together.Session.Lobby(); break;
             case "launch": Together.Session.Launch(); break;
             case "client": Together.Session.Client(); break;
+            case "solo": Together.Session.Leave(); break;
             case "cheats": Together.Session.SetCheats(a.Length > 1 && a[1] == "on"); break;
             case "quit":
                 EngineHost.Quit();

@@ -45,19 +45,12 @@ namespace DailySeeds.Core
             LayerSeed = 0;
         }
 
-        /// <summary>
-        /// Disarms the armed run. An armed server run is cancelled on the server, which gives the
-        /// attempt back.
-        /// </summary>
+        /// <summary>Disarms the armed run, saying why.</summary>
         public static void DropPending(string reason)
         {
-            var record = Pending;
-            if (record == null) return;
+            if (Pending == null) return;
             Pending = null;
             DebugLog.Info("Armed seeded run dropped: " + reason + ".");
-            if (record.ServerRunId != null)
-                Net.ServerClient.Enqueue("cancel", record, "/v1/runs/" + record.ServerRunId + "/cancel",
-                    new { token = record.ServerToken });
         }
 
         /// <summary>The world seed handed to QoL Unknown: the 64-bit run seed folded to a non-negative int.</summary>
