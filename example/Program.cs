@@ -9,8 +9,8 @@ using UnityEngine;
 
 static class Program
 {
-    const string Help = ":frames N | :seconds N | :wait | :mouse X Y | :click [X Y] | :wheel N | :key NAME | :hold NAME | " +
-        ":release NAME | :press BUTTON | :screen | :start | :continue | :tutorial | :descend | :die | :revive | :ending N | " +
+    const string Help = ":frames N | :seconds N | :wait | :mouse X Y | :click [X Y] | :wheel N | :key NAME | :hold NAME|mouse | " +
+        ":release NAME|mouse | :press BUTTON | :screen | :start | :continue | :tutorial | :descend | :die | :revive | :ending N | " +
         ":autosave | :saveexit | :leave | :host | :lobby | :launch | :client | :solo | :cheats on|off | :quit | :help; " +
         "any other line is typed into the game's console";
 
@@ -107,8 +107,12 @@ static class Program
                 EngineHost.Frame();
                 EngineHost.SetKey(Key(a[1]), false);
                 break;
-            case "hold": EngineHost.SetKey(Key(a[1]), true); break;
-            case "release": EngineHost.SetKey(Key(a[1]), false); break;
+            case "hold":
+            case "release":
+                // "mouse" is the left mouse button, held for a drag.
+                if (a[1] == "mouse") EngineHost.SetMouseButton(0, a[0] == "hold");
+                else EngineHost.SetKey(Key(a[1]), a[0] == "hold");
+                break;
             case "press":
                 if (!EngineHost.Press(string.Join(" ", a.Skip(1)))) Console.WriteLine("[start] no button " + string.Join(" ", a.Skip(1)));
                 break;

@@ -15,7 +15,8 @@ sealed class Player : IDisposable
     static readonly string Config = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
 
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "dailyseeds-" + Guid.NewGuid().ToString("N"));
-    public string ServerUrl;
+    /// <summary>Nothing listens on port 1, so a player without a server finds it unreachable.</summary>
+    public string ServerUrl = "http://127.0.0.1:1";
     public string Switches = "";
     public Dictionary<string, string> Env = new Dictionary<string, string>();
 
