@@ -128,7 +128,11 @@ static class Program
             case "revive": PlayerCamera.main.Revive(); break;
             case "ending": PlayerCamera.main.EndSequence((int)Arg(1, 1)); break;
             case "autosave": WorldGeneration.world.Autosave(); break;
-            case "saveexit": WorldGeneration.world.SaveAndExit(); break;
+            case "saveexit":
+                // The game's pause menu offers save and exit only once the layer is generated.
+                if (WorldGeneration.world.generatingWorld) Console.WriteLine("[start] the layer is still generating");
+                else WorldGeneration.world.SaveAndExit();
+                break;
             case "leave": WorldGeneration.world.LeaveToMenu(); break;
             case "host": Together.Session.Host(); break;
             case "lobby": Together.Session.Lobby(); break;

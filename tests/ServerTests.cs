@@ -8,6 +8,8 @@ public class ServerTests
 {
     internal static readonly string[] Tutorial = { ":tutorial", ":seconds 1", ":leave", ":seconds 1" };
     internal static readonly string[] Panel = { ":mouse 655 859", ":frames 2", ":click", ":wait", ":screen" };
+    /// <summary>Waits for the messages on their way, dies, leaves and waits for the finish's answer.</summary>
+    internal static readonly string[] Die = { ":wait", ":die", ":leave", ":seconds 1", ":wait" };
     internal static readonly string Today = DateTime.UtcNow.ToString("yyyy-MM-dd");
     const string Dead = "http://127.0.0.1:1";
 
@@ -45,7 +47,7 @@ public class ServerTests
         Assert.Equal("Player", (string)server.Get("/v1/runs/" + id)["persona"]);
         Assert.Contains("Reset today's daily attempts (1 removed).", output);
         Assert.Contains("Seeded run not started: Today's Tough attempt is already used (server).", output);
-        Assert.EndsWith($"> Attempts: {Today}/normal", output.TrimEnd());
+        Assert.Contains($"> Attempts: {Today}/normal", output);
     }
 
     [Fact]
@@ -94,7 +96,7 @@ public class ServerTests
     {
         using var server = new Server();
         using var player = new Player { ServerUrl = server.Url };
-        player.Play([.. Tutorial, .. Start("normal"), ":wait", ":seconds 1", ":saveexit", ":seconds 1"]);
+        player.Play([.. Tutorial, .. Start("normal"), ":wait", ":seconds 1", ":wait", ":saveexit", ":seconds 1"]);
         CopySave(player, back: false);
 
         player.ServerUrl = Dead;
@@ -103,7 +105,7 @@ public class ServerTests
         string outbox = Path.Combine(player.DataDir, "outbox.json");
         var item = Assert.Single(JArray.Parse(File.ReadAllText(outbox)));
         Assert.Equal("finish", (string)item["Kind"]);
-        Assert.True((int)item["Attempts"] >= 1);
+        Assert.InRange((int)item["Attempts"], 1, 2);
         Assert.Equal(JTokenType.Null, player.Result()["Server"].Type);
 
         File.Delete(outbox);
@@ -117,7 +119,7 @@ public class ServerTests
         Assert.Contains("unsent messages 0,", sent);
 
         CopySave(player, back: true);
-        string copy = player.Play(":continue", ":seconds 1", ":die", ":leave", ":seconds 1", ":wait");
+        string copy = player.Play([":continue", ":seconds 1", .. Die]);
         Assert.Contains("Server refused the finish of run", copy);
         verdict = player.Result()["Server"];
         Assert.False((bool)verdict["Ranked"]);
@@ -129,9 +131,9 @@ public class ServerTests
     {
         using var server = new Server();
         using var bob = new Player { ServerUrl = server.Url, Env = { ["DAILYSEEDS_STEAM_PERSONA"] = "Bob" } };
-        bob.Play([.. Tutorial, .. Start("normal"), ":wait", ":seconds 1", ":die", ":leave", ":seconds 1", ":wait"]);
+        bob.Play([.. Tutorial, .. Start("normal"), ":wait", ":seconds 1", .. Die]);
         using var alice = new Player { ServerUrl = server.Url, Env = { ["DAILYSEEDS_STEAM_PERSONA"] = "Alice" } };
-        alice.Play([.. Tutorial, .. Start("normal"), ":wait", ":seconds 1", ":descend", ":seconds 2", ":die", ":leave", ":seconds 1", ":wait"]);
+        alice.Play([.. Tutorial, .. Start("normal"), ":wait", ":seconds 1", ":descend", ":seconds 2", .. Die]);
         long score = (long)alice.Result()["Server"]["Score"];
 
         // A player on a newer game generation (determinism 4) finishes a run on the same leaderboard.

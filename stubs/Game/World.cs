@@ -219,6 +219,7 @@ public class WorldAmbience : MonoBehaviour
 
     private void Update()
     {
-        for (int n = 1 + (Environment.TickCount & 3); n > 0; n--) flicker = Random.value;
+        // Microseconds of the real clock: Environment.TickCount moves in whole scheduler ticks (4 ms) here.
+        for (int n = 1 + (int)(DateTime.UtcNow.Ticks / 10 & 3); n > 0; n--) flicker = Random.value;
     }
 }

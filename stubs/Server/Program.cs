@@ -37,7 +37,7 @@ namespace DailySeeds.Server
     {
         public List<PluginIn> Plugins = new List<PluginIn>();
         public List<string> ModdedOptions = new List<string>(), UnrankedOptions = new List<string>();
-        public bool CheatsUsed, HostedMultiplayer, MultiplayerDetected, ModsChangedOnResume, ResumedAfterPeriodEnd,
+        public bool CheatsUsed, CheatsActiveAtStart, HostedMultiplayer, MultiplayerDetected, ModsChangedOnResume, ResumedAfterPeriodEnd,
             RunSettingsModified, SaveRestoreSuspected, SeedOverriddenByMod;
     }
 
@@ -320,7 +320,7 @@ namespace DailySeeds.Server
             run.Subcategory = r.Subcategory;
 
             var reasons = new List<string>();
-            if (integrity.CheatsUsed) reasons.Add("cheats");
+            if (integrity.CheatsUsed || integrity.CheatsActiveAtStart) reasons.Add("cheats");
             if (integrity.RunSettingsModified) reasons.Add("settings changed");
             if (integrity.ModsChangedOnResume) reasons.Add("mods changed");
             if (integrity.SaveRestoreSuspected) reasons.Add("save copy");
