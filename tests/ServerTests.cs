@@ -74,6 +74,12 @@ public class ServerTests
         string refused = player.Play([.. Start("paradise"), ":wait", ":screen"]);
         Assert.Contains("Seeded run not started: Server refused the run: No such call: POST /x/v1/runs/start", refused);
         Assert.DoesNotContain("Play offline", refused);
+
+        player.ServerUrl = server.Url;
+        player.Env["DAILYSEEDS_STEAM_ID"] = "42";
+        string unknown = player.Play([.. Start("desolate"), ":wait", ":press Offline", ":seconds 1"]);
+        Assert.Contains("Seeded run not started: Server refused the run: The Steam ticket is not valid.", unknown);
+        Assert.Contains("on Desolate (desolate), seed ", unknown);
     }
 
     [Fact]
@@ -143,7 +149,7 @@ public class ServerTests
                 new StringContent(JObject.FromObject(body).ToString())).Result.Content.ReadAsStringAsync().Result);
             var run = Post("/v1/runs/start", new
             {
-                ticket = Convert.ToHexString(Encoding.UTF8.GetBytes("steam:42:Carol")), mode = "Daily",
+                ticket = Convert.ToHexString(Encoding.UTF8.GetBytes("steam:76561190000000042:Carol")), mode = "Daily",
                 difficulty = "normal", modVersion = "0.3.0", gameVersion = "1.0.0", determinism = 4,
             });
             Post($"/v1/runs/{run["runId"]}/finish", new { token = (string)run["token"], record = new { Outcome = "Death" } });

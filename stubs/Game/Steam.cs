@@ -74,7 +74,7 @@ namespace Steamworks
         private static uint _nextTicket;
 
         /// <summary>The signed-in player: "Player" unless DAILYSEEDS_STEAM_PERSONA names another; each persona has
-        /// its own id (76561190000000001 for "Player").</summary>
+        /// its own id (76561190000000001 for "Player") unless DAILYSEEDS_STEAM_ID gives one.</summary>
         public static string PersonaName
         {
             get
@@ -88,6 +88,7 @@ namespace Steamworks
         {
             get
             {
+                if (ulong.TryParse(Environment.GetEnvironmentVariable("DAILYSEEDS_STEAM_ID"), out ulong id)) return id;
                 string persona = PersonaName;
                 if (persona == "Player") return 76561190000000001UL;
                 uint hash = 2166136261;

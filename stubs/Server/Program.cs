@@ -273,7 +273,8 @@ namespace DailySeeds.Server
             try
             {
                 var parts = Encoding.UTF8.GetString(Convert.FromHexString(ticket ?? "")).Split(':', 3);
-                if (parts.Length == 3 && parts[0] == "steam" && parts[1].Length > 0)
+                // A SteamID64 of an individual account: 17 digits starting 7656119.
+                if (parts.Length == 3 && parts[0] == "steam" && parts[1].Length == 17 && parts[1].StartsWith("7656119"))
                     return (parts[1], parts[2]);
             }
             catch (FormatException) { }
