@@ -147,4 +147,16 @@ public class RunTests
         Assert.True((bool)integrity["SaveRestoreSuspected"]);
         Assert.False((bool)integrity["ModsChangedOnResume"]);
     }
+
+    [Fact]
+    public void SidecarResumesOnlyTheSaveItWasWrittenFor()
+    {
+        using var player = new Player();
+        player.Play(Lines(Tutorial, Daily, ":saveexit", ":seconds 1"));
+        File.AppendAllText(Persistent(player, "save.sv"), " ");
+        string output = player.Play(":continue", ":seconds 2", ":leave", ":seconds 1");
+        Assert.DoesNotContain("Save belongs to seeded run", output);
+        Assert.DoesNotContain("Resumed seeded run", output);
+        Assert.Empty(player.Results());
+    }
 }
