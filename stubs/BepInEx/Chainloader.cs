@@ -19,7 +19,6 @@ namespace BepInEx.Bootstrap
 
         public static void Initialize(string gameRoot)
         {
-            Paths.GameRootPath = gameRoot;
             Paths.BepInExRootPath = Path.Combine(gameRoot, "BepInEx");
             Paths.PluginPath = Path.Combine(Paths.BepInExRootPath, "plugins");
             Paths.ConfigPath = Path.Combine(Paths.BepInExRootPath, "config");

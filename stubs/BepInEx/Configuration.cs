@@ -49,8 +49,6 @@ namespace BepInEx.Configuration
     {
         private T _value;
 
-        public event EventHandler SettingChanged;
-
         public T Value
         {
             get => _value;
@@ -59,7 +57,6 @@ namespace BepInEx.Configuration
                 if (EqualityComparer<T>.Default.Equals(_value, value)) return;
                 _value = value;
                 ConfigFile.Save();
-                SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 namespace BepInEx.Logging
 {
     [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Error = 2, Warning = 4, Message = 8, Info = 16 }
 
     public sealed class LogEventArgs : EventArgs
     {
@@ -32,7 +32,6 @@ namespace BepInEx.Logging
     public static class Logger
     {
         public static ICollection<ILogListener> Listeners { get; } = new List<ILogListener>();
-        public static ICollection<ManualLogSource> Sources { get; } = new List<ManualLogSource>();
 
         internal static void Dispatch(ManualLogSource source, LogEventArgs e)
         {
@@ -53,12 +52,10 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
         public void Log(LogLevel level, object data) => Logger.Dispatch(this, new LogEventArgs(data, level, this));
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 
     /// <summary>Prints every log line to standard output as "[Level  :Source] text".</summary>

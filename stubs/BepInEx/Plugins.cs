@@ -43,14 +43,12 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
         internal Type Type;
     }
 
     /// <summary>The loader's folders; set by Chainloader.Initialize.</summary>
     public static class Paths
     {
-        public static string GameRootPath { get; internal set; }
         public static string BepInExRootPath { get; internal set; }
         public static string PluginPath { get; internal set; }
         public static string ConfigPath { get; internal set; }
@@ -69,12 +67,8 @@ namespace BepInEx
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin))
                        ?? throw new InvalidOperationException(GetType().FullName + " has no BepInPlugin attribute");
-            if (!Chainloader.PluginInfos.TryGetValue(meta.GUID, out var info))
-                info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location, Type = GetType() };
-            info.Instance = this;
-            Info = info;
+            Info = Chainloader.PluginInfos.TryGetValue(meta.GUID, out var info) ? info : null;
             Logger = new ManualLogSource(meta.Name);
-            BepInEx.Logging.Logger.Sources.Add(Logger);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath ?? "", meta.GUID + ".cfg"), meta);
         }
     }

@@ -14,8 +14,6 @@ public class Command
     public string name;
     public string description;
     public Action<string[]> execute;
-    public Dictionary<int, List<string>> subDescriptions;
-    public (string Name, string Description)[] parameters;
 
     public Command(string name, string description, Action<string[]> execute,
         Dictionary<int, List<string>> subDescriptions, params (string Name, string Description)[] parameters)
@@ -23,8 +21,6 @@ public class Command
         this.name = name;
         this.description = description;
         this.execute = execute;
-        this.subDescriptions = subDescriptions;
-        this.parameters = parameters;
     }
 }
 

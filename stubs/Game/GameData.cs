@@ -25,7 +25,6 @@ public class SettingFloat : Setting
 public class SettingDropdown : Setting
 {
     public int value;
-    public List<string> options = new List<string>();
 }
 
 public static class Settings
@@ -37,7 +36,7 @@ public static class Settings
         new SettingFloat { name = "volume", value = 0.8f },
         new SettingBool { name = "fullscreen", value = true },
         new SettingInt { name = "uiscale", value = 100 },
-        new SettingDropdown { name = "quality", value = 2, options = { "low", "medium", "high" } },
+        new SettingDropdown { name = "quality", value = 2 },
     };
 }
 

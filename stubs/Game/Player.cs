@@ -93,7 +93,6 @@ public class Body : MonoBehaviour
     public bool alive = true;
     public bool invulnerable;
     public int charType;
-    public int health;
     public List<string> inventory = new List<string>();
     /// <summary>Run time at which the game hands out its extra item, -1 when none is due.</summary>
     public float bonusDue = -1f;
@@ -101,7 +100,6 @@ public class Body : MonoBehaviour
     private void Awake()
     {
         charType = PreRunScript.characterSelected;
-        health = (int)PlayerCamera.RunSetting("startingHealth", 100f);
     }
 
     internal void GiveStartingLoadout()

@@ -42,7 +42,6 @@ namespace Steamworks
     public enum EResult
     {
         k_EResultOK = 1,
-        k_EResultFail = 2,
     }
 
     public struct GetTicketForWebApiResponse_t

@@ -9,53 +9,24 @@ namespace UnityEngine
     {
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-
-        public WaitForSeconds(float seconds)
-        {
-            this.seconds = seconds;
-        }
-    }
-
-    public sealed class WaitForSecondsRealtime : YieldInstruction
-    {
-        internal readonly float seconds;
-
-        public WaitForSecondsRealtime(float time)
-        {
-            seconds = time;
-        }
-    }
-
-    /// <summary>Resumes on the next frame.</summary>
-    public sealed class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
     /// <summary>Something a coroutine can wait for by yielding it.</summary>
     public class AsyncOperation : YieldInstruction
     {
         internal bool done;
 
         public virtual bool isDone => done;
-        public float progress => isDone ? 1f : 0f;
     }
 
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour owner;
-        internal readonly IEnumerator Root;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object waitFor;
-        internal float waitUntil;
         internal bool done;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             this.owner = owner;
-            Root = routine;
             stack.Push(routine);
         }
     }
@@ -107,10 +78,6 @@ namespace UnityEngine
                     return inner.done;
                 case AsyncOperation op:
                     return op.isDone;
-                case WaitForSeconds _:
-                    return Time.time >= c.waitUntil;
-                case WaitForSecondsRealtime _:
-                    return Time.unscaledTime >= c.waitUntil;
                 default:
                     return true;
             }
@@ -153,10 +120,6 @@ namespace UnityEngine
                     continue;
                 }
                 c.waitFor = y;
-                if (y is WaitForSeconds ws)
-                    c.waitUntil = Time.time + ws.seconds;
-                else if (y is WaitForSecondsRealtime wr)
-                    c.waitUntil = Time.unscaledTime + wr.seconds;
                 return;
             }
         }

@@ -36,15 +36,11 @@ namespace UnityEngine
             Time.timeScale = 1f;
             Time.time = Time.unscaledTime = 0f;
             Time.frameCount = 0;
-            Time.clock.Restart();
             Screen.width = 1920;
             Screen.height = 1080;
             string root = Path.GetFullPath(gameDir);
-            Application.dataPath = Path.Combine(root, "Game_Data");
             Application.persistentDataPath = Path.Combine(root, "persistent");
             Directory.CreateDirectory(Application.persistentDataPath);
-            Application.isPlaying = true;
-            Application.openedUrls.Clear();
             SceneManager.Reset();
             PlayerPrefs.Load();
             Random.InitState(Environment.TickCount);
@@ -106,8 +102,8 @@ namespace UnityEngine
         {
             if (down && Input.held.Add(key))
                 Input.pendingDown.Add(key);
-            if (!down && Input.held.Remove(key))
-                Input.pendingUp.Add(key);
+            if (!down)
+                Input.held.Remove(key);
         }
 
         /// <summary>Input.mouseScrollDelta.y for the next frame only.</summary>
@@ -125,14 +121,11 @@ namespace UnityEngine
             PlayerPrefs.Save();
         }
 
-        /// <summary>Quit has run (by the host or by Application.Quit).</summary>
+        /// <summary>Quit has run.</summary>
         public static bool HasQuit { get; private set; }
 
         /// <summary>UnityWebRequest operations not yet done.</summary>
         public static int WebRequestsInFlight => Engine.requests.Count;
-
-        /// <summary>Addresses passed to Application.OpenURL since Boot.</summary>
-        public static IReadOnlyList<string> OpenedUrls => Application.openedUrls;
 
         /// <summary>
         /// Texts on screen: every active text with some text and alpha over 0.05 (canvas groups
@@ -486,7 +479,6 @@ namespace UnityEngine
             var go = new GameObject(source.name, source.transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes)
             {
                 layer = source.layer,
-                tag = source.tag,
                 hideFlags = source.hideFlags,
             };
             go.activeSelfInternal = source.activeSelf;

@@ -40,14 +40,11 @@ namespace UnityEngine.UI
         public enum FitMode
         {
             Unconstrained,
-            MinSize,
             PreferredSize,
         }
 
-        [SerializeField] FitMode m_HorizontalFit;
         [SerializeField] FitMode m_VerticalFit;
 
-        public FitMode horizontalFit { get => m_HorizontalFit; set => m_HorizontalFit = value; }
         public FitMode verticalFit { get => m_VerticalFit; set => m_VerticalFit = value; }
     }
 
@@ -57,12 +54,10 @@ namespace UnityEngine.UI
         [SerializeField] bool m_IgnoreLayout;
         [SerializeField] float m_MinHeight = -1f;
         [SerializeField] float m_PreferredHeight = -1f;
-        [SerializeField] float m_FlexibleHeight = -1f;
 
         public bool ignoreLayout { get => m_IgnoreLayout; set => m_IgnoreLayout = value; }
         public float minHeight { get => m_MinHeight; set => m_MinHeight = value; }
         public float preferredHeight { get => m_PreferredHeight; set => m_PreferredHeight = value; }
-        public float flexibleHeight { get => m_FlexibleHeight; set => m_FlexibleHeight = value; }
     }
 
     public static class LayoutRebuilder

@@ -106,12 +106,6 @@ namespace UnityEngine.Networking
             this.method = method;
         }
 
-        public UnityWebRequest(string url) : this(url, "GET")
-        {
-        }
-
-        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandlerBuffer() };
-
         public string url { get; set; }
         public string method { get; set; }
         public UploadHandler uploadHandler { get; set; }
@@ -121,7 +115,6 @@ namespace UnityEngine.Networking
         public long responseCode { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public bool isDone => _operation != null && _operation.isDone;
 
         public void SetRequestHeader(string name, string value) => _headers[name] = value;
 

@@ -8,9 +8,7 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
         HideInHierarchy = 1,
-        HideInInspector = 2,
         DontSaveInEditor = 4,
         NotEditable = 8,
         DontSaveInBuild = 16,
@@ -48,8 +46,6 @@ namespace UnityEngine
         public virtual string name { get => _name; set => _name = value ?? ""; }
         public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID() => _id;
-
         internal static bool Alive(Object o) => !(o is null) && !o.destroyed;
 
         // A destroyed object compares equal to null, as in the engine.
@@ -62,7 +58,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => Alive(o);
 
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !Alive(this);
         public override int GetHashCode() => _id;
@@ -70,9 +65,6 @@ namespace UnityEngine
 
         /// <summary>Destroyed at the end of the frame.</summary>
         public static void Destroy(Object obj) => Engine.DestroyLater(obj, 0f);
-
-        /// <summary>Destroyed at the end of the frame once t seconds of game time have passed.</summary>
-        public static void Destroy(Object obj, float t) => Engine.DestroyLater(obj, t);
 
         public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
 
@@ -88,8 +80,6 @@ namespace UnityEngine
             }
             go.sceneData = Engine.keptScene;
         }
-
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 
         /// <summary>A copy of the object (with its children and components) under parent, keeping its local pose.</summary>
         public static T Instantiate<T>(T original, Transform parent) where T : Object
@@ -119,12 +109,6 @@ namespace UnityEngine
                         found.Add(t);
             }
             return found.ToArray();
-        }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            T[] all = FindObjectsOfType<T>(false);
-            return all.Length > 0 ? all[0] : null;
         }
     }
 
@@ -159,7 +143,6 @@ namespace UnityEngine
 
         public Transform transform => transformInternal;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public bool activeSelf => activeSelfInternal;
 
         public bool activeInHierarchy
@@ -185,8 +168,6 @@ namespace UnityEngine
                 Engine.ActivationChanged(this, !was);
         }
 
-        public bool CompareTag(string tag) => this.tag == tag;
-
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type componentType) => Engine.AddComponent(this, componentType);
@@ -205,21 +186,6 @@ namespace UnityEngine
                 if (c is T t)
                     return t;
             return default;
-        }
-
-        public T[] GetComponents<T>()
-        {
-            var list = new List<T>();
-            foreach (Component c in components)
-                if (c is T t)
-                    list.Add(t);
-            return list.ToArray();
-        }
-
-        public T GetComponentInChildren<T>(bool includeInactive = false)
-        {
-            T[] all = GetComponentsInChildren<T>(includeInactive);
-            return all.Length > 0 ? all[0] : default;
         }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -250,15 +216,6 @@ namespace UnityEngine
             }
             return default;
         }
-
-        /// <summary>The first active object with this name.</summary>
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject go in Engine.Walk(false))
-                if (go.name == name)
-                    return go;
-            return null;
-        }
     }
 
     public class Component : Object
@@ -273,14 +230,8 @@ namespace UnityEngine
         public GameObject gameObject => gameObjectInternal;
         public Transform transform => gameObjectInternal?.transformInternal;
         public override string name { get => gameObjectInternal?.name ?? ""; set => gameObjectInternal.name = value; }
-        public string tag { get => gameObjectInternal.tag; set => gameObjectInternal.tag = value; }
 
-        public bool CompareTag(string tag) => gameObjectInternal.CompareTag(tag);
-        public Component GetComponent(Type type) => gameObjectInternal.GetComponent(type);
         public T GetComponent<T>() => gameObjectInternal.GetComponent<T>();
-        public T[] GetComponents<T>() => gameObjectInternal.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObjectInternal.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObjectInternal.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObjectInternal.GetComponentInParent<T>();
     }
 
@@ -321,10 +272,6 @@ namespace UnityEngine
             }
             return Coroutines.Start(this, routine);
         }
-
-        public void StopCoroutine(Coroutine routine) => Coroutines.Stop(this, c => c == routine);
-        public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, c => c.Root == routine);
-        public void StopAllCoroutines() => Coroutines.Stop(this, c => true);
     }
 
     /// <summary>Only a type for RectTransformUtility's camera argument (screen-space overlay uses null).</summary>
@@ -339,8 +286,6 @@ namespace UnityEngine.Events
 
     public delegate void UnityAction<T0>(T0 arg0);
 
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-
     /// <summary>Listeners added at run time; a copy made by Instantiate starts with none.</summary>
     public abstract class UnityEventBase
     {
@@ -351,8 +296,6 @@ namespace UnityEngine.Events
         readonly List<UnityAction> _calls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => _calls.Add(call);
-        public void RemoveListener(UnityAction call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
 
         public void Invoke()
         {

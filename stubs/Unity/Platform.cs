@@ -1,7 +1,6 @@
 // Stands in for the Unity engine: application, log, time, input, screen and player preferences.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
@@ -10,27 +9,19 @@ namespace UnityEngine
 {
     public static class Application
     {
-        internal static readonly List<string> openedUrls = new List<string>();
-
         public static string version => "1.0.0";
-        public static string dataPath { get; internal set; } = "";
         public static string persistentDataPath { get; internal set; } = "";
-        public static bool isPlaying { get; internal set; }
 
-        /// <summary>No browser here: the address is recorded and printed.</summary>
+        /// <summary>No browser here: the address is printed.</summary>
         public static void OpenURL(string url)
         {
-            openedUrls.Add(url);
             Console.WriteLine("[browser] " + url);
         }
-
-        public static void Quit() => EngineHost.Quit();
     }
 
     /// <summary>The engine log, printed to standard output.</summary>
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine("[Warning] " + message);
         public static void LogError(object message) => Console.WriteLine("[Error] " + message);
         public static void LogException(Exception exception) => Console.WriteLine("[Exception] " + exception);
@@ -39,7 +30,6 @@ namespace UnityEngine
     public static class Time
     {
         internal const float FrameSeconds = 1f / 60f;
-        internal static readonly Stopwatch clock = new Stopwatch();
 
         public static float timeScale { get; set; } = 1f;
         public static float time { get; internal set; }
@@ -47,9 +37,6 @@ namespace UnityEngine
         public static float deltaTime => FrameSeconds * timeScale;
         public static float unscaledDeltaTime => FrameSeconds;
         public static int frameCount { get; internal set; }
-
-        /// <summary>Wall-clock seconds since the engine booted.</summary>
-        public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
     }
 
     public static class Screen
@@ -82,8 +69,8 @@ namespace UnityEngine
     public static class Input
     {
         internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
-        internal static readonly HashSet<KeyCode> pendingDown = new HashSet<KeyCode>(), pendingUp = new HashSet<KeyCode>();
-        internal static readonly HashSet<KeyCode> down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> pendingDown = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
         internal static readonly bool[] buttons = new bool[3];
         internal static readonly bool[] pendingButtonDown = new bool[3], pendingButtonUp = new bool[3];
         internal static readonly bool[] buttonDown = new bool[3], buttonUp = new bool[3];
@@ -94,8 +81,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static bool GetMouseButton(int button) => button >= 0 && button < 3 && buttons[button];
         public static bool GetMouseButtonDown(int button) => button >= 0 && button < 3 && buttonDown[button];
         public static bool GetMouseButtonUp(int button) => button >= 0 && button < 3 && buttonUp[button];
         public static bool anyKey => held.Count > 0 || Array.IndexOf(buttons, true) >= 0;
@@ -105,7 +90,6 @@ namespace UnityEngine
         {
             held.Clear();
             pendingDown.Clear();
-            pendingUp.Clear();
             Array.Clear(buttons, 0, 3);
             Array.Clear(pendingButtonDown, 0, 3);
             Array.Clear(pendingButtonUp, 0, 3);
@@ -118,9 +102,7 @@ namespace UnityEngine
         internal static void BeginFrame()
         {
             down.UnionWith(pendingDown);
-            up.UnionWith(pendingUp);
             pendingDown.Clear();
-            pendingUp.Clear();
             for (int i = 0; i < 3; i++)
             {
                 buttonDown[i] = pendingButtonDown[i];
@@ -134,7 +116,6 @@ namespace UnityEngine
         internal static void EndFrame()
         {
             down.Clear();
-            up.Clear();
             Array.Clear(buttonDown, 0, 3);
             Array.Clear(buttonUp, 0, 3);
             mouseScrollDelta = Vector2.zero;
@@ -194,13 +175,7 @@ namespace UnityEngine
         }
 
         public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
-        public static float GetFloat(string key, float defaultValue = 0f) => Values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
-        public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
         public static void SetInt(string key, int value) => Values[key] = value;
-        public static void SetFloat(string key, float value) => Values[key] = value;
-        public static void SetString(string key, string value) => Values[key] = value ?? "";
         public static bool HasKey(string key) => Values.ContainsKey(key);
-        public static void DeleteKey(string key) => Values.Remove(key);
-        public static void DeleteAll() => Values.Clear();
     }
 }

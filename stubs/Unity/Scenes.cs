@@ -8,13 +8,10 @@ namespace UnityEngine
     internal sealed class SceneData
     {
         internal readonly int handle;
-        internal readonly string name;
-        internal bool loaded = true;
 
-        internal SceneData(int handle, string name)
+        internal SceneData(int handle)
         {
             this.handle = handle;
-            this.name = name;
         }
     }
 }
@@ -24,7 +21,6 @@ namespace UnityEngine.SceneManagement
     public enum LoadSceneMode
     {
         Single,
-        Additive,
     }
 
     public struct Scene : IEquatable<Scene>
@@ -37,22 +33,6 @@ namespace UnityEngine.SceneManagement
         }
 
         public int handle => _data?.handle ?? 0;
-        public string name => _data?.name;
-        public bool isLoaded => _data != null && _data.loaded;
-
-        public bool IsValid() => _data != null;
-
-        public GameObject[] GetRootGameObjects()
-        {
-            var list = new List<GameObject>();
-            foreach (GameObject go in Engine.roots)
-                if (go.sceneData == _data && _data != null)
-                    list.Add(go);
-            return list.ToArray();
-        }
-
-        public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
-        public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
         public bool Equals(Scene other) => handle == other.handle;
         public override bool Equals(object other) => other is Scene s && Equals(s);
         public override int GetHashCode() => handle;
@@ -61,25 +41,19 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         public static event UnityAction<Scene> sceneUnloaded;
-        public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
 
         internal static readonly Dictionary<string, Action> builders = new Dictionary<string, Action>();
         static string _pending;
-        static readonly List<AsyncOperation> _waiting = new List<AsyncOperation>();
         static int _nextHandle;
 
         internal static void Reset()
         {
             sceneUnloaded = null;
-            sceneLoaded = null;
             builders.Clear();
             _pending = null;
-            _waiting.Clear();
-            Engine.keptScene = new SceneData(++_nextHandle, "DontDestroyOnLoad");
-            Engine.activeScene = new SceneData(++_nextHandle, "Boot");
+            Engine.keptScene = new SceneData(++_nextHandle);
+            Engine.activeScene = new SceneData(++_nextHandle);
         }
-
-        public static Scene GetActiveScene() => new Scene(Engine.activeScene);
 
         /// <summary>Replaces the loaded scene: at once outside a frame, else at the start of the next frame.</summary>
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
@@ -92,15 +66,6 @@ namespace UnityEngine.SceneManagement
                 _pending = sceneName;
             else
                 Load(sceneName);
-        }
-
-        /// <summary>Loads at the start of the next frame; the operation is done once the scene is built.</summary>
-        public static AsyncOperation LoadSceneAsync(string sceneName)
-        {
-            _pending = sceneName;
-            var op = new AsyncOperation();
-            _waiting.Add(op);
-            return op;
         }
 
         internal static void LoadPending()
@@ -123,14 +88,9 @@ namespace UnityEngine.SceneManagement
             foreach (GameObject root in Engine.roots.ToArray())
                 if (root.sceneData != Engine.keptScene)
                     Engine.DestroyNow(root);
-            old.loaded = false;
             Engine.Guard(() => sceneUnloaded?.Invoke(new Scene(old)));
-            Engine.activeScene = new SceneData(++_nextHandle, sceneName);
+            Engine.activeScene = new SceneData(++_nextHandle);
             Engine.Guard(build);
-            Engine.Guard(() => sceneLoaded?.Invoke(new Scene(Engine.activeScene), LoadSceneMode.Single));
-            foreach (AsyncOperation op in _waiting)
-                op.done = true;
-            _waiting.Clear();
         }
     }
 }

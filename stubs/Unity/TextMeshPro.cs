@@ -10,15 +10,9 @@ namespace TMPro
     {
         TopLeft,
         Top,
-        TopRight,
-        Left,
         Center,
-        Right,
         BottomLeft,
-        Bottom,
-        BottomRight,
         MidlineLeft,
-        Midline,
         MidlineRight,
     }
 
@@ -26,11 +20,6 @@ namespace TMPro
     {
         Overflow,
         Ellipsis,
-        Masking,
-        Truncate,
-        ScrollRect,
-        Page,
-        Linked,
     }
 
     public class TMP_Text : MaskableGraphic
@@ -56,9 +45,6 @@ namespace TMPro
         public float fontSizeMin { get => m_FontSizeMin; set => m_FontSizeMin = value; }
         public float fontSizeMax { get => m_FontSizeMax; set => m_FontSizeMax = value; }
         public bool richText { get => m_RichText; set => m_RichText = value; }
-
-        /// <summary>Height the text needs at its current width.</summary>
-        public float preferredHeight => PreferredHeight(rectTransform.rect.width);
 
         /// <summary>
         /// Lines times fontSize * 1.2: each '\n' starts a line, and with wrapping on a line of n visible

@@ -32,8 +32,6 @@ namespace UnityEngine
                 _pixels[y * width + x] = color;
         }
 
-        public Color GetPixel(int x, int y) => _pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-
         public void Apply()
         {
         }
@@ -67,25 +65,14 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
-            new Sprite { texture = texture, rect = rect, pivot = pivot, name = texture != null ? texture.name : "" };
+            new Sprite { name = texture != null ? texture.name : "" };
     }
 
     public enum TextAnchor
     {
         UpperLeft,
         UpperCenter,
-        UpperRight,
-        MiddleLeft,
-        MiddleCenter,
-        MiddleRight,
-        LowerLeft,
-        LowerCenter,
-        LowerRight,
     }
 
     public class GUIStyle
@@ -120,8 +107,6 @@ namespace UnityEngine
         internal static List<string> lastFrame = new List<string>();
 
         public static GUISkin skin { get; } = new GUISkin();
-
-        public static void Label(Rect position, string text) => Label(position, text, skin.label);
 
         public static void Label(Rect position, string text, GUIStyle style)
         {

@@ -26,10 +26,7 @@ namespace UnityEngine
         }
 
         public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value; }
-        public Quaternion rotation { get => m_LocalRotation; set => m_LocalRotation = value; }
         public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
-
-        public Transform GetChild(int index) => children[index];
 
         public int GetSiblingIndex() => parentInternal != null ? parentInternal.children.IndexOf(this) : Engine.roots.IndexOf(gameObject);
 
@@ -47,7 +44,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         public bool IsChildOf(Transform parent)
         {
@@ -56,30 +52,6 @@ namespace UnityEngine
                     return true;
             return false;
         }
-
-        /// <summary>A child by name, or by a path of names separated by '/'.</summary>
-        public Transform Find(string n)
-        {
-            Transform current = this;
-            foreach (string part in n.Split('/'))
-            {
-                Transform next = null;
-                foreach (Transform child in current.children)
-                {
-                    if (child.name == part)
-                    {
-                        next = child;
-                        break;
-                    }
-                }
-                if (next == null)
-                    return null;
-                current = next;
-            }
-            return current;
-        }
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -267,7 +239,6 @@ namespace UnityEngine
     public enum RenderMode
     {
         ScreenSpaceOverlay,
-        ScreenSpaceCamera,
         WorldSpace,
     }
 

@@ -14,9 +14,6 @@ namespace UnityEngine.UI
         public virtual Color color { get => m_Color; set => m_Color = value; }
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
         public RectTransform rectTransform => (RectTransform)transform;
-
-        /// <summary>The nearest canvas this graphic draws on.</summary>
-        public Canvas canvas => GetComponentInParent<Canvas>();
     }
 
     public class MaskableGraphic : Graphic
@@ -25,20 +22,10 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type
-        {
-            Simple,
-            Sliced,
-            Tiled,
-            Filled,
-        }
-
         [SerializeField] Sprite m_Sprite;
-        [SerializeField] Type m_Type;
         [SerializeField] bool m_PreserveAspect;
 
         public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
-        public Type type { get => m_Type; set => m_Type = value; }
         public bool preserveAspect { get => m_PreserveAspect; set => m_PreserveAspect = value; }
     }
 
@@ -54,21 +41,15 @@ namespace UnityEngine.UI
     {
         public Color normalColor;
         public Color highlightedColor;
-        public Color pressedColor;
         public Color selectedColor;
         public Color disabledColor;
-        public float colorMultiplier;
-        public float fadeDuration;
 
         public static ColorBlock defaultColorBlock => new ColorBlock
         {
             normalColor = Color.white,
             highlightedColor = new Color(0.9f, 0.9f, 0.9f),
-            pressedColor = new Color(0.75f, 0.75f, 0.75f),
             selectedColor = new Color(0.9f, 0.9f, 0.9f),
             disabledColor = new Color(0.75f, 0.75f, 0.75f, 0.5f),
-            colorMultiplier = 1f,
-            fadeDuration = 0.1f,
         };
     }
 
