@@ -133,6 +133,27 @@ public class ServerTests
     }
 
     [Fact]
+    public void OutboxKeepsItsMessagesInOrderAcrossSessionsUntilTheServerAnswers()
+    {
+        using var server = new Server();
+        using var player = new Player { ServerUrl = server.Url };
+        string started = player.Play([.. Tutorial, .. Start("normal"), ":wait", ":seconds 1", ":wait", ":saveexit", ":seconds 1"]);
+        string id = Regex.Match(started, @"\[server run (\w+)\]").Groups[1].Value;
+
+        player.ServerUrl = Dead;
+        player.Play(":continue", ":seconds 1", ":descend", ":seconds 2", ":die", ":leave", ":seconds 1");
+        string outbox = Path.Combine(player.DataDir, "outbox.json");
+        Assert.Equal(new[] { "layer", "finish" }, JArray.Parse(File.ReadAllText(outbox)).Select(i => (string)i["Kind"]));
+
+        player.ServerUrl = server.Url;
+        string sent = player.Play(":wait", ":seconds 11", ":wait");
+        Assert.DoesNotContain("queued for the server again", sent);
+        Assert.Empty(JArray.Parse(File.ReadAllText(outbox)));
+        Assert.Equal(new[] { 0, 1 }, server.Get("/v1/runs/" + id)["layers"].Select(l => (int)l["biome"]));
+        Assert.True((bool)player.Result()["Server"]["Ranked"]);
+    }
+
+    [Fact]
     public void LeaderboardPanelListsRankedRunsPerListAndOpensARunsDetails()
     {
         using var server = new Server();
