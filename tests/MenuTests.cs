@@ -46,15 +46,20 @@ public class MenuTests
             ":hold mouse", ":frames 1", ":mouse 755 759", ":frames 1", ":release mouse",
             ":wheel 1", ":frames 1", ":hold LeftShift", ":wheel 1", ":frames 1", ":release LeftShift",
             ":hold LeftControl", ":wheel -1", ":frames 1", ":release LeftControl",
-            ":key RightBracket", ":key RightBracket", ":key LeftBracket", ":screen", ":key Return");
+            ":key RightBracket", ":key RightBracket", ":key LeftBracket", ":screen", ":key Return",
+            "dr menu edit info", ":mouse 825 789", ":frames 2", ":hold mouse", ":frames 1", ":mouse 900 700", ":frames 1",
+            ":release mouse", ":wheel 1", ":frames 1", "dr menu edit", ":key Escape");
         Assert.Contains("[screen] <color=#5ff>EDIT layer 8</color>", output);
         Assert.Contains("> Menu button placement saved: 8;-205.9;220.1;266.3;240.3", output);
+        Assert.Contains("> Menu button placement saved: 7;-60.9;161.3;94.5;94.5", output);
         Assert.Contains("MenuButtonRect = 8;-205.9;220.1;266.3;240.3", Cfg(player));
+        Assert.Contains("InfoButtonRect = 7;-60.9;161.3;94.5;94.5", Cfg(player));
 
         output = player.Play(":click 755 759", ":frames 12", ":screen", "dr menu reset", "dr menu layers");
         Assert.Contains("[screen] SEEDED RUNS", output);
         Assert.Contains("> Button: 7;-304.9;319.1;241.5;240.9", output);
         Assert.Matches(@"(?m)^MenuButtonRect = $", Cfg(player));
+        Assert.Matches(@"(?m)^InfoButtonRect = $", Cfg(player));
     }
 
     [Fact]
@@ -134,7 +139,7 @@ public class MenuTests
         Assert.Contains("> Nothing armed.", output);
         Assert.Contains("> QoL settings: 13", output);
         Assert.Contains("> No CUCoreLib world settings (CUCoreLib 1.2+ not installed).", output);
-        Assert.Contains("> dr menu open | layers | edit | reset", output);
+        Assert.Contains("> dr menu open | layers | edit [info] | reset", output);
         Assert.Contains("> Verbose log: OFF", output);
         Assert.Contains("> Use on or off.", output);
         Assert.Contains("> Usage: dr reset daily | dr reset all", output);

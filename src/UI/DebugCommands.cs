@@ -37,7 +37,7 @@ namespace DailySeeds.UI
             ("cancel", "Drop an armed seeded run that has not started yet."),
             ("qol", "QoL Unknown: every qol.* game setting with its value, and its seeded-run state."),
             ("world", "Mod world settings registered through CUCoreLib, with current and default values."),
-            ("menu", "menu open | layers | edit | reset: seeded-run screen and the panorama button placement."),
+            ("menu", "menu open | layers | edit [info] | reset: seeded-run screen and the panorama button placement."),
             ("verbose", "verbose on|off: detailed trace in the console and log."),
             ("console", "console on|off: mirror the mod's messages to this console.")
         };
@@ -110,7 +110,7 @@ namespace DailySeeds.UI
                     Reset(arg);
                     break;
                 case "menu":
-                    Menu(arg);
+                    Menu(arg, args.Length > 3 && args[3].ToLowerInvariant() == "info");
                     break;
                 case "world":
                     // Without the CUCoreLib world settings, Describe is not called.
@@ -264,7 +264,7 @@ namespace DailySeeds.UI
             DebugLog.Reply($"{label}: {(entry.Value ? "ON" : "OFF")}");
         }
 
-        private static void Menu(string value)
+        private static void Menu(string value, bool info)
         {
             // Only open needs the main menu screen. The placement subcommands run without it.
             if (value == "open" && SeedMenuScreen.Instance == null)
@@ -276,9 +276,9 @@ namespace DailySeeds.UI
             {
                 case "open": SeedMenuScreen.Open(); break;
                 case "layers": SeedMenuButton.DumpLayers(); break;
-                case "edit": SeedMenuButton.ToggleEdit(); break;
+                case "edit": SeedMenuButton.ToggleEdit(info); break;
                 case "reset": SeedMenuButton.ResetPlacement(); break;
-                default: DebugLog.Reply("dr menu open | layers | edit | reset"); break;
+                default: DebugLog.Reply("dr menu open | layers | edit [info] | reset"); break;
             }
         }
     }
