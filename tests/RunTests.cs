@@ -152,9 +152,10 @@ public class RunTests
     public void SidecarResumesOnlyTheSaveItWasWrittenFor()
     {
         using var player = new Player();
-        player.Play(Lines(Tutorial, Daily, ":saveexit", ":seconds 1"));
+        string saved = player.Play(Lines(Tutorial, Daily, "dr hash", ":saveexit", ":seconds 1"));
         File.AppendAllText(Persistent(player, "save.sv"), " ");
-        string output = player.Play(":continue", ":seconds 2", ":leave", ":seconds 1");
+        string output = player.Play(":continue", ":seconds 2", "dr hash", ":leave", ":seconds 1");
+        Assert.Equal(Regex.Match(saved, @"blocks=\w+").Value, Regex.Match(output, @"blocks=\w+").Value);
         Assert.DoesNotContain("Save belongs to seeded run", output);
         Assert.DoesNotContain("Resumed seeded run", output);
         Assert.Empty(player.Results());
