@@ -1,19 +1,17 @@
 // Stands in for the leaderboard server: the /v1 calls the plug-in makes (run start, cancel, layer,
 // finish, leaderboard, run details), answered from runs kept in memory.
-// Usage: DailySeeds.Server <port> [--min-mod-version V] [--game-version V] [--stdin-stop]
+// Usage: DailySeeds.Server <port> [--min-mod-version V] [--game-version V]
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Threading;
 
 namespace DailySeeds.Server
 {
@@ -53,7 +51,7 @@ namespace DailySeeds.Server
 
     internal sealed class Run
     {
-        public string Id, Token, SteamId, Persona, Mode, PeriodId, Difficulty, GameVersion, AttemptKey;
+        public string Id, Token, SteamId, Persona, Mode, PeriodId, Difficulty, AttemptKey;
         public int Determinism;
         public bool Multiplayer, Cancelled, Finished, Replayed;
         public List<PluginIn> Plugins;
@@ -99,36 +97,23 @@ namespace DailySeeds.Server
         {
             if (args.Length < 1 || !int.TryParse(args[0], out var port))
             {
-                Console.Error.WriteLine("usage: DailySeeds.Server <port> [--min-mod-version V] [--game-version V] [--stdin-stop]");
+                Console.Error.WriteLine("usage: DailySeeds.Server <port> [--min-mod-version V] [--game-version V]");
                 return 2;
             }
-            bool stdinStop = false;
             for (var i = 1; i < args.Length; i++)
             {
                 if (args[i] == "--min-mod-version" && i + 1 < args.Length) _minModVersion = Version.Parse(args[++i]);
                 else if (args[i] == "--game-version" && i + 1 < args.Length) _gameVersion = args[++i];
-                else if (args[i] == "--stdin-stop") stdinStop = true;
             }
 
             var prefix = $"http://127.0.0.1:{port}/";
             var listener = new HttpListener();
             listener.Prefixes.Add(prefix);
             listener.Start();
-            Action<PosixSignalContext> stop = ctx => { ctx.Cancel = true; listener.Stop(); };
-            using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, stop);
-            using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, stop);
-            if (stdinStop)
-                new Thread(() => { while (Console.In.ReadLine() != null) { } listener.Stop(); }) { IsBackground = true }.Start();
             Console.WriteLine("listening on " + prefix);
 
-            while (listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = listener.GetContext(); }
-                catch (Exception) { break; }
-                Serve(ctx);
-            }
-            return 0;
+            while (true)
+                Serve(listener.GetContext());
         }
 
         // One request at a time, so the in-memory state needs no locks.
@@ -249,7 +234,6 @@ namespace DailySeeds.Server
                 Mode = s.Mode,
                 PeriodId = periodId,
                 Difficulty = s.Difficulty,
-                GameVersion = s.GameVersion,
                 Determinism = s.Determinism,
                 Multiplayer = s.Multiplayer,
                 AttemptKey = attemptKey,

@@ -1,4 +1,4 @@
-// Stands in for the Unity engine: UI auto layout (vertical layout groups, size fitters, layout elements).
+// Stands in for the Unity engine: UI auto layout (vertical layout groups, size fitters).
 using System.Collections.Generic;
 using TMPro;
 
@@ -7,11 +7,6 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public abstract class LayoutGroup : MonoBehaviour
     {
-        [SerializeField] RectOffset m_Padding = new RectOffset();
-        [SerializeField] TextAnchor m_ChildAlignment = TextAnchor.UpperLeft;
-
-        public RectOffset padding { get => m_Padding; set => m_Padding = value ?? new RectOffset(); }
-        public TextAnchor childAlignment { get => m_ChildAlignment; set => m_ChildAlignment = value; }
     }
 
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
@@ -46,18 +41,6 @@ namespace UnityEngine.UI
         [SerializeField] FitMode m_VerticalFit;
 
         public FitMode verticalFit { get => m_VerticalFit; set => m_VerticalFit = value; }
-    }
-
-    [RequireComponent(typeof(RectTransform))]
-    public class LayoutElement : MonoBehaviour
-    {
-        [SerializeField] bool m_IgnoreLayout;
-        [SerializeField] float m_MinHeight = -1f;
-        [SerializeField] float m_PreferredHeight = -1f;
-
-        public bool ignoreLayout { get => m_IgnoreLayout; set => m_IgnoreLayout = value; }
-        public float minHeight { get => m_MinHeight; set => m_MinHeight = value; }
-        public float preferredHeight { get => m_PreferredHeight; set => m_PreferredHeight = value; }
     }
 
     public static class LayoutRebuilder
@@ -107,10 +90,7 @@ namespace UnityEngine.UI
             var list = new List<RectTransform>();
             foreach (Transform child in rt.children)
             {
-                if (!(child is RectTransform crt) || !child.gameObject.activeSelf)
-                    continue;
-                LayoutElement element = Enabled<LayoutElement>(crt);
-                if (element == null || !element.ignoreLayout)
+                if (child is RectTransform crt && child.gameObject.activeSelf)
                     list.Add(crt);
             }
             return list;
@@ -120,15 +100,14 @@ namespace UnityEngine.UI
             group.childControlWidth ? inner : child.rect.width;
 
         static float ChildHeight(VerticalLayoutGroup group, RectTransform child, float width) =>
-            group.childControlHeight ? PreferredHeight(child, width) : child.rect.height;
+            group.childControlHeight ? ContentHeight(child, width) ?? child.rect.height : child.rect.height;
 
         static float GroupHeight(VerticalLayoutGroup group, RectTransform rt, float width)
         {
-            float inner = width - group.padding.horizontal;
             List<RectTransform> children = LayoutChildren(rt);
-            float sum = group.padding.vertical + group.spacing * System.Math.Max(0, children.Count - 1);
+            float sum = group.spacing * System.Math.Max(0, children.Count - 1);
             foreach (RectTransform child in children)
-                sum += ChildHeight(group, child, ChildWidth(group, child, inner));
+                sum += ChildHeight(group, child, ChildWidth(group, child, width));
             return sum;
         }
 
@@ -144,47 +123,17 @@ namespace UnityEngine.UI
             return null;
         }
 
-        /// <summary>A layout element's preferred height, else its content's, else its current height.</summary>
-        static float PreferredHeight(RectTransform rt, float width)
-        {
-            LayoutElement element = Enabled<LayoutElement>(rt);
-            float min = element != null ? element.minHeight : -1f;
-            if (element != null && element.preferredHeight >= 0f)
-                return Mathf.Max(element.preferredHeight, min);
-            return Mathf.Max(ContentHeight(rt, width) ?? rt.rect.height, min);
-        }
-
         static void Arrange(VerticalLayoutGroup group, RectTransform rt)
         {
-            Rect area = rt.rect;
-            float inner = area.width - group.padding.horizontal;
-            List<RectTransform> children = LayoutChildren(rt);
-            var widths = new float[children.Count];
-            var heights = new float[children.Count];
-            float total = group.spacing * System.Math.Max(0, children.Count - 1);
-            for (int i = 0; i < children.Count; i++)
+            float y = 0f;
+            foreach (RectTransform child in LayoutChildren(rt))
             {
-                widths[i] = ChildWidth(group, children[i], inner);
-                heights[i] = ChildHeight(group, children[i], widths[i]);
-                total += heights[i];
-            }
-            float free = area.height - group.padding.vertical - total;
-            if (free > 0f && group.childControlHeight && group.childForceExpandHeight && children.Count > 0)
-            {
-                for (int i = 0; i < heights.Length; i++)
-                    heights[i] += free / children.Count;
-                free = 0f;
-            }
-            int anchor = (int)group.childAlignment;
-            float y = group.padding.top + System.Math.Max(0f, free) * (anchor / 3) * 0.5f;
-            for (int i = 0; i < children.Count; i++)
-            {
-                RectTransform child = children[i];
-                float x = group.padding.left + (inner - widths[i]) * (anchor % 3) * 0.5f;
+                float width = ChildWidth(group, child, rt.rect.width);
+                float height = ChildHeight(group, child, width);
                 child.anchorMin = child.anchorMax = new Vector2(0f, 1f);
-                child.sizeDelta = new Vector2(widths[i], heights[i]);
-                child.anchoredPosition = new Vector2(x + widths[i] * child.pivot.x, -(y + heights[i] * (1f - child.pivot.y)));
-                y += heights[i] + group.spacing;
+                child.sizeDelta = new Vector2(width, height);
+                child.anchoredPosition = new Vector2(width * child.pivot.x, -(y + height * (1f - child.pivot.y)));
+                y += height + group.spacing;
             }
         }
     }

@@ -193,21 +193,6 @@ namespace UnityEngine
 
     /// <summary>Padding of a layout group.</summary>
     [Serializable]
-    public class RectOffset
-    {
-        public int left;
-        public int right;
-        public int top;
-        public int bottom;
-
-        public RectOffset()
-        {
-        }
-
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
-    }
-
     public static class Mathf
     {
         public const float PI = (float)Math.PI;

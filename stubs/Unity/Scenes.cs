@@ -18,11 +18,6 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode
-    {
-        Single,
-    }
-
     public struct Scene : IEquatable<Scene>
     {
         readonly SceneData _data;
@@ -56,12 +51,8 @@ namespace UnityEngine.SceneManagement
         }
 
         /// <summary>Replaces the loaded scene: at once outside a frame, else at the start of the next frame.</summary>
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
+        public static void LoadScene(string sceneName)
         {
-            if (mode != LoadSceneMode.Single)
-                throw new NotSupportedException("Only single-mode scene loads are supported.");
             if (Engine.inFrame)
                 _pending = sceneName;
             else

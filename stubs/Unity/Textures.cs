@@ -9,11 +9,9 @@ namespace UnityEngine
         public virtual int height { get; protected set; }
     }
 
-    /// <summary>A pixel grid kept in memory; nothing is uploaded or drawn.</summary>
+    /// <summary>A texture's size only; no pixels are kept, uploaded or drawn.</summary>
     public sealed class Texture2D : Texture
     {
-        Color[] _pixels;
-
         public Texture2D(int width, int height)
         {
             Resize(width, height);
@@ -23,13 +21,10 @@ namespace UnityEngine
         {
             width = w;
             height = h;
-            _pixels = new Color[w * h];
         }
 
         public void SetPixel(int x, int y, Color color)
         {
-            if (x >= 0 && y >= 0 && x < width && y < height)
-                _pixels[y * width + x] = color;
         }
 
         public void Apply()
