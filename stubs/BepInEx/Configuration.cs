@@ -35,7 +35,6 @@ namespace BepInEx.Configuration
             {
                 if (type == typeof(string)) value = text;
                 else if (type == typeof(bool)) value = bool.Parse(text);
-                else if (type == typeof(int)) value = int.Parse(text, NumberStyles.Integer, CultureInfo.InvariantCulture);
                 else if (type == typeof(float)) value = float.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
                 else return false;
                 return true;

@@ -241,7 +241,7 @@ namespace DailySeeds.Server
                 ModdedOptions = s.ModdedOptions ?? new List<string>(),
             };
             Runs[run.Id] = run;
-            var seed = SplitMix64(Fnv1a64($"{Salt}|{periodId}|{s.Difficulty}|{(s.Multiplayer ? "mp" : "solo")}"));
+            var seed = BitConverter.ToUInt64(SHA256.HashData(Encoding.UTF8.GetBytes($"{Salt}|{periodId}|{s.Difficulty}|{(s.Multiplayer ? "mp" : "solo")}")));
             return new JsonObject
             {
                 ["runId"] = run.Id,
@@ -414,25 +414,6 @@ namespace DailySeeds.Server
                     ["gameTime"] = (int)Math.Floor((double?)x["gameTime"] ?? 0),
                 }).ToArray()),
             };
-        }
-
-        static ulong Fnv1a64(string text)
-        {
-            ulong h = 14695981039346656037UL;
-            foreach (var b in Encoding.UTF8.GetBytes(text))
-            {
-                h ^= b;
-                h *= 1099511628211UL;
-            }
-            return h;
-        }
-
-        static ulong SplitMix64(ulong x)
-        {
-            x += 0x9E3779B97F4A7C15UL;
-            x = (x ^ (x >> 30)) * 0xBF58476D1CE4E5B9UL;
-            x = (x ^ (x >> 27)) * 0x94D049BB133111EBUL;
-            return x ^ (x >> 31);
         }
     }
 }

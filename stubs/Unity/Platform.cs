@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 
 namespace UnityEngine
@@ -122,22 +121,14 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Small saved settings, kept in persistent/prefs.json.</summary>
+    /// <summary>Small saved settings (whole numbers), kept in persistent/prefs.json.</summary>
     public static class PlayerPrefs
     {
-        [DataContract]
-        sealed class Stored
-        {
-            [DataMember] public Dictionary<string, int> ints = new Dictionary<string, int>();
-            [DataMember] public Dictionary<string, float> floats = new Dictionary<string, float>();
-            [DataMember] public Dictionary<string, string> strings = new Dictionary<string, string>();
-        }
-
-        static readonly Dictionary<string, object> Values = new Dictionary<string, object>();
+        static readonly Dictionary<string, int> Values = new Dictionary<string, int>();
 
         static string FilePath => Path.Combine(Application.persistentDataPath, "prefs.json");
 
-        static DataContractJsonSerializer Serializer => new DataContractJsonSerializer(typeof(Stored),
+        static DataContractJsonSerializer Serializer => new DataContractJsonSerializer(typeof(Dictionary<string, int>),
             new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
 
         internal static void Load()
@@ -146,35 +137,18 @@ namespace UnityEngine
             if (!File.Exists(FilePath))
                 return;
             using (FileStream file = File.OpenRead(FilePath))
-            {
-                var stored = (Stored)Serializer.ReadObject(file);
-                foreach (var pair in stored.ints ?? new Dictionary<string, int>())
+                foreach (var pair in (Dictionary<string, int>)Serializer.ReadObject(file))
                     Values[pair.Key] = pair.Value;
-                foreach (var pair in stored.floats ?? new Dictionary<string, float>())
-                    Values[pair.Key] = pair.Value;
-                foreach (var pair in stored.strings ?? new Dictionary<string, string>())
-                    Values[pair.Key] = pair.Value;
-            }
         }
 
         public static void Save()
         {
-            var stored = new Stored();
-            foreach (var pair in Values)
-            {
-                if (pair.Value is int i)
-                    stored.ints[pair.Key] = i;
-                else if (pair.Value is float f)
-                    stored.floats[pair.Key] = f;
-                else
-                    stored.strings[pair.Key] = (string)pair.Value;
-            }
             Directory.CreateDirectory(Application.persistentDataPath);
             using (FileStream file = File.Create(FilePath))
-                Serializer.WriteObject(file, stored);
+                Serializer.WriteObject(file, Values);
         }
 
-        public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
+        public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out int i) ? i : defaultValue;
         public static void SetInt(string key, int value) => Values[key] = value;
         public static bool HasKey(string key) => Values.ContainsKey(key);
     }
