@@ -137,6 +137,7 @@ public class RunTests
         File.Copy(Path.Combine(copy, "save.sv"), save, true);
         var old = Json(Path.Combine(copy, "sidecar.json"));
         old["Record"]["StartedUtc"] = DateTime.UtcNow.AddDays(-3);
+        old["Record"]["Integrity"] = null;
         File.WriteAllText(sidecar, old.ToString());
         player.Switches = "";
         output = player.Play(":continue", ":seconds 2", ":leave", ":seconds 1");

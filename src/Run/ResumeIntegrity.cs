@@ -40,6 +40,8 @@ namespace DailySeeds.Run
             // 1) Mods and game files must not change between suspend and resume.
             var now = IntegrityScanner.Scan();
             var changes = Compare(record.Integrity, now);
+            // A record with no start report gets an empty one, so the checks below can mark it.
+            if (record.Integrity == null) record.Integrity = new IntegrityReport();
             if (changes.Count > 0)
             {
                 record.Integrity.ModsChangedOnResume = true;
