@@ -46,6 +46,12 @@ namespace DailySeeds.UI
         /// </summary>
         private static readonly Dictionary<string, Texture2D> Avatars = new Dictionary<string, Texture2D>();
         private static readonly Dictionary<string, JObject> Details = new Dictionary<string, JObject>();
+        /// <summary>
+        /// The avatar url each row image shows now, so a late download for a row's previous
+        /// player is not shown; and the downloads still running, released when the panel goes.
+        /// </summary>
+        private readonly Dictionary<RawImage, string> _avatarUrls = new Dictionary<RawImage, string>();
+        private readonly HashSet<UnityWebRequest> _avatarLoads = new HashSet<UnityWebRequest>();
 
         private readonly Button[] _tabs = new Button[Tabs.Length];
         private readonly TMP_Text[] _tabTexts = new TMP_Text[Tabs.Length];
@@ -426,6 +432,7 @@ namespace DailySeeds.UI
             // one loads or when the url is rejected.
             img.texture = null;
             img.color = new Color(1f, 1f, 1f, 0.15f);
+            _avatarUrls[img] = url;
             // Only https urls are fetched; anything else keeps the dim placeholder.
             if (string.IsNullOrEmpty(url) || !url.StartsWith("https://", StringComparison.Ordinal))
                 return;
@@ -439,24 +446,34 @@ namespace DailySeeds.UI
             StartCoroutine(LoadAvatar(img, url));
         }
 
-        private static IEnumerator LoadAvatar(RawImage img, string url)
+        private IEnumerator LoadAvatar(RawImage img, string url)
         {
-            // Disposed on every exit of the coroutine, including the yield breaks.
+            // Disposed on every exit of the coroutine, including the yield breaks; a coroutine
+            // stopped while waiting leaves it to OnDestroy.
             using var req = UnityWebRequestTexture.GetTexture(url);
             req.timeout = 10;
+            _avatarLoads.Add(req);
             yield return req.SendWebRequest();
+            _avatarLoads.Remove(req);
             if (req.result != UnityWebRequest.Result.Success)
                 yield break;
             var tex = DownloadHandlerTexture.GetContent(req);
             if (tex == null)
                 yield break;
             Avatars[url] = tex;
-            // Unity's null check: the row image may have been destroyed while downloading.
-            if (img != null)
+            // Unity's null check: the row image may have been destroyed while downloading, or
+            // reused meanwhile for another player.
+            if (img != null && _avatarUrls[img] == url)
             {
                 img.texture = tex;
                 img.color = Color.white;
             }
+        }
+
+        private void OnDestroy()
+        {
+            foreach (var req in _avatarLoads)
+                req.Dispose();
         }
 
         private void ShowMine()

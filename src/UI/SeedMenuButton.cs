@@ -297,7 +297,7 @@ return false;
             int fallback = 7 < layers.Count && layers[7].reference != null ? 7 : -1;
             // This loop only runs when layer 7 is unusable. The first live layer seeds the search,
             // and on ties the earlier layer wins.
-            for (int i = 0; fallback < 0 && i < layers.Count; i++)
+            for (int i = 0; fallback != 7 && i < layers.Count; i++)
             {
                 if (layers[i].reference == null)
                 {
