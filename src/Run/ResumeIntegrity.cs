@@ -84,13 +84,13 @@ namespace DailySeeds.Run
                 entry.Notes.Add("no local journal entry");
                 DebugLog.Verbose("No local journal entry for this run (journal deleted or another machine).");
             }
-            else if (journal.Value.Item1 != record.Suspends || journal.Value.Item2)
+            else if (journal.Value.suspends != record.Suspends || journal.Value.resumed)
             {
                 // A matching journal shows this save's suspend count with resumed=false.
                 // Suspends=2 in the save against 3 in the journal means an older copy, and
                 // resumed=true means this suspend was already loaded.
                 record.Integrity.SaveRestoreSuspected = true;
-                entry.Notes.Add($"save copy: journal suspends={journal.Value.Item1} resumed={journal.Value.Item2}, " +
+                entry.Notes.Add($"save copy: journal suspends={journal.Value.suspends} resumed={journal.Value.resumed}, " +
                                 $"save suspends={record.Suspends}");
                 DebugLog.Warn("This save was already loaded or is an older copy: this run will not be ranked.");
             }
