@@ -207,11 +207,11 @@ namespace DailySeeds.Run
             // unranked.
             record.FinishedUtc = DateTime.UtcNow;
             // A null detection means custom settings. Only the first mismatch is noted.
-            string felt = Difficulty.Detect(WorldGeneration.runSettings, out var feltData);
-            if (felt != record.Difficulty && !record.Integrity.RunSettingsModified)
+            string detected = Difficulty.Detect(WorldGeneration.runSettings, out var mismatch);
+            if (detected != record.Difficulty && !record.Integrity.RunSettingsModified)
             {
                 record.Integrity.RunSettingsModified = true;
-                record.Integrity.Notes.Add("settings at finish: " + (felt ?? "custom") + " (" + feltData + ")");
+                record.Integrity.Notes.Add("settings at finish: " + (detected ?? "custom") + " (" + mismatch + ")");
                 DebugLog.Warn("Run settings changed during the run: this run will not be ranked.");
             }
 
