@@ -174,7 +174,7 @@ namespace DailySeeds.Run
             record.Integrity.MultiplayerDetected = record.Integrity.HostedMultiplayer;
             // Prepared mods put the run into its own subcategory instead of blocking it.
             record.PreparedMods = PreparedModDetector.DetectLoaded();
-            record.Subcategory = record.PreparedMods.Count > 0 ? "Prepared" : null;
+            record.Subcategory = record.PreparedMods.Count > 0 ? PreparedModDetector.Subcategory : null;
             // QoL Unknown gameplay options move the run to the Modded leaderboards.
             if (QolOptions.Merge(record.Integrity))
                 DebugLog.Warn("QoL Unknown gameplay options on (" +
@@ -183,7 +183,7 @@ namespace DailySeeds.Run
                               (record.Integrity.UnrankedOptions.Count > 0 ? " and is not ranked." : "."));
             // The difficulty preset the world booted with, compared with what was armed.
             string worldDifficulty = Difficulty.Detect(
-                (System.Collections.Generic.Dictionary<string, object>)WorldGeneration.runSettings,
+                WorldGeneration.runSettings,
                 out string worldMismatch);
             // CanStart refuses a null preset, so the armed difficulty is never null. A custom
             // (null) world preset therefore always counts as a change.
@@ -299,7 +299,7 @@ namespace DailySeeds.Run
         {
             mismatch = null;
             var pre = PreRunScript.instance;
-            return pre == null ? null : Difficulty.Detect((System.Collections.Generic.Dictionary<string, object>)pre.runSettings, out mismatch);
+            return pre == null ? null : Difficulty.Detect(pre.runSettings, out mismatch);
         }
 
         public static bool CanStart(RunMode mode, out string reason)
