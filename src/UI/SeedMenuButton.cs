@@ -150,9 +150,9 @@ namespace DailySeeds.UI
                 _placed = TryPlace(string.IsNullOrWhiteSpace(saved) ? _defaultPlacement : saved);
                 if (!_placed)
                 {
-// The panorama layers may not exist yet on the first frames of the menu, so placement is attempted
-// again every frame until it succeeds.
-return; // retry next frame
+                    // The panorama layers may not exist yet on the first frames of the menu, so
+                    // placement is attempted again every frame until it succeeds.
+                    return; // retry next frame
                 }
             }
 
@@ -248,7 +248,7 @@ return; // retry next frame
             // A null camera treats the canvas as screen-space overlay. If the point can't be
             // mapped, the cursor counts as far away.
             if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(
-                    _rt, (Vector2)Input.mousePosition, null, out Vector2 p))
+                    _rt, Input.mousePosition, null, out Vector2 p))
             {
                 return 99999f;
             }
@@ -277,7 +277,7 @@ return; // retry next frame
             List<MenuParallax.ParallaxLayerInfo> layers = Layers();
             if (layers == null || layers.Count == 0)
             {
-return false;
+                return false;
             }
 
             // Exact placement from the config. Parented to the layer's own transform it
@@ -294,10 +294,10 @@ return false;
             }
 
             // Fallback: layer 7 if present, otherwise the layer that moves the most.
-            int fallback = 7 < layers.Count && layers[7].reference != null ? 7 : -1;
+            int fallback = DefaultLayer < layers.Count && layers[DefaultLayer].reference != null ? DefaultLayer : -1;
             // This loop only runs when layer 7 is unusable. The first live layer seeds the search,
             // and on ties the earlier layer wins.
-            for (int i = 0; fallback != 7 && i < layers.Count; i++)
+            for (int i = 0; fallback != DefaultLayer && i < layers.Count; i++)
             {
                 if (layers[i].reference == null)
                 {
@@ -371,21 +371,21 @@ return false;
             pos = size = Vector2.zero;
             if (string.IsNullOrWhiteSpace(s))
             {
-return false;
+                return false;
             }
             string[] p = s.Split(';');
             // Exactly five ';'-separated fields are required; anything else counts as no saved
             // pose.
             if (p.Length != 5 || !int.TryParse(p[0], out layer))
             {
-return false;
+                return false;
             }
             var nums = new float[4];
             for (int i = 0; i < 4; i++)
             {
                 if (!float.TryParse(p[i + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out nums[i]))
                 {
-return false;
+                    return false;
                 }
             }
             pos = new Vector2(nums[0], nums[1]);
@@ -518,7 +518,7 @@ return false;
 
             var parent = (RectTransform)transform.parent;
             RectTransformUtility.ScreenPointToLocalPointInRectangle(
-                parent, (Vector2)Input.mousePosition, null, out Vector2 cursor);
+                parent, Input.mousePosition, null, out Vector2 cursor);
             // The cursor is moved from the parent's pivot-relative space into the same
             // centre-relative space as anchoredPosition, so drag deltas match.
             Vector2 local = cursor - parent.rect.center;
