@@ -1053,18 +1053,18 @@ internal sealed class SeedMenuScreen : MonoBehaviour
 		{
 			notes.AppendLine("<color=orange>Multiplayer session: results go to the multiplayer leaderboards. Only the host can start.</color>");
 		}
-		QolOptions.Enabled(out List<string> gated, out List<string> minigames);
-		if (minigames.Count > 0)
+		QolOptions.Enabled(out List<string> modded, out List<string> unranked);
+		if (unranked.Count > 0)
 		{
 			notes.AppendLine("<color=#ff6060>QoL Unknown option "
-				+ string.Join(", ", minigames) + " is on: the run will not be ranked.</color>");
+				+ string.Join(", ", unranked) + " is on: the run will not be ranked.</color>");
 		}
-		// Each gated option name is cut after the "qol.game." prefix, so every name must start
+		// Each modded option name is cut after the "qol.game." prefix, so every name must start
 		// with it.
-		if (gated.Count > 0)
+		if (modded.Count > 0)
 		{
 			notes.AppendLine("<color=orange>QoL Unknown gameplay options on ("
-				+ string.Join(", ", gated.ConvertAll(o => o.Substring("qol.game.".Length))) + "): results go to the Modded leaderboards.</color>");
+				+ string.Join(", ", modded.ConvertAll(o => o.Substring("qol.game.".Length))) + "): results go to the Modded leaderboards.</color>");
 		}
 		if (PreparedModDetector.DetectLoaded().Count > 0)
 		{
