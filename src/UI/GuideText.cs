@@ -15,7 +15,7 @@ namespace DailySeeds.UI
         /// render only in a text component with rich text enabled. By the Score rules written here,
         /// reaching 250 m in 5 in-game minutes gives 2500 - 300 = 2200.
         /// </summary>
-        public static readonly (string Title, string Text)[] Sections =
+        public static readonly (string Heading, string Body)[] Sections =
         {
             ("Daily Seeds",
                 "Every player gets the same world and competes on one leaderboard.\n" +
