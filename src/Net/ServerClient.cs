@@ -253,8 +253,6 @@ namespace DailySeeds.Net
                 ", " + (v.Ranked ? "ranked" : "unranked (" + string.Join(", ", v.Reasons) + ")"));
         }
 
-        // Bootstrap
-
         void LoadOutbox()
         {
             try

@@ -42,7 +42,7 @@ namespace DailySeeds.UI
 
         /// <summary>
         /// Static, so cached avatars and run details outlive this panel and are shared by every
-        /// instance; the shown code never evicts them.
+        /// instance; nothing evicts them.
         /// </summary>
         private static readonly Dictionary<string, Texture2D> Avatars = new Dictionary<string, Texture2D>();
         private static readonly Dictionary<string, JObject> Details = new Dictionary<string, JObject>();
