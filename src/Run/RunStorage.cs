@@ -147,7 +147,7 @@ namespace DailySeeds.Run
         public static (int suspends, bool resumed)? JournalRead(string runId)
         {
             var all = LoadJournal();
-            var e = all.TryGetValue(runId, out var x) ? x : null;
+            all.TryGetValue(runId, out var e);
             // Null means the run id has no journal entry.
             return e == null ? (((int, bool)?)null) : (e.Suspends, e.Resumed);
         }
